@@ -97,3 +97,21 @@ internal static class SingleInstance
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     private static extern bool IsIconic(IntPtr hWnd);
 }
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        // Another copy's window was brought forward; this launch has nothing left to do.
+        if (!SingleInstance.Claim()) return;
+
+        WinRT.ComWrappersSupport.InitializeComWrappers();
+        Microsoft.UI.Xaml.Application.Start(_ =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(
+                Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()));
+            new App();
+        });
+    }
+}
