@@ -5,8 +5,8 @@ using Xunit;
 namespace NorleTec.Tests;
 
 // One class, so no two cases race for the one named mutex. Each owner and each Claim runs on a
-// thread of its own that ends holding the mutex, so no case leaves it owned by a thread another
-// case runs on.
+// thread of its own, so whatever it holds is abandoned when that thread ends and no case leaves
+// the mutex owned by a thread another case runs on.
 public class SingleInstanceTests
 {
     /// <summary>Takes the mutex on its own thread, which ends without releasing it once release is set.</summary>
