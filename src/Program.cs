@@ -49,7 +49,7 @@ internal static class SingleInstance
             // Checked after the window lookup, so the last poll still gets a chance to find it
             // before giving up.
             if (sw.ElapsedMilliseconds >= WaitMs) break;
-            Thread.Sleep(StepMs);                // foreign owner, no window yet
+            Thread.Sleep(StepMs);                                 // foreign owner, no window yet
         }
         while (true);
 
